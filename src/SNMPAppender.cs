@@ -120,9 +120,12 @@ namespace Monitoring.ApplicationMonitor
               // Get the method name and status code
               string methodName = messageParts[2].ToLower();
               int status = -1;
-              // A status that fails to parse stays at -1 on purpose, because TryParse sets the out
-              // value to 0 on failure.
-              int.TryParse(messageParts[3], out status);
+              // TryParse sets the out value to 0 on failure, so a status that fails to parse is set
+              // back to -1.
+              if (!int.TryParse(messageParts[3], out status))
+              {
+                  status = -1;
+              }
               if (status < 0)
               {
                   return;
@@ -153,8 +156,10 @@ namespace Monitoring.ApplicationMonitor
 
               // otherwise send a message
               int latency = -1;
-              // A latency that fails to parse becomes 0 and is still sent.
-              int.TryParse(messageParts[4], out latency);
+              if (!int.TryParse(messageParts[4], out latency))
+              {
+                  latency = -1;
+              }
               if (latency < 0)
               {
                   return;
@@ -198,16 +203,12 @@ namespace Monitoring.ApplicationMonitor
 
               while (!shouldStop)
               {
-                  // AutoResetEvent signals do not add up, so several items queued before the
-                  // worker wakes can leave some waiting until later signals.
+                  // AutoResetEvent signals do not add up, so every item queued before the worker
+                  // wakes is sent before it waits again.
                   WorkerEvent.WaitOne();
-                  wc = null;
-                  if (WorkerQueue.Count > 0)
+                  while (WorkerQueue.Count > 0)
                   {
                       wc = (WorkerContext)WorkerQueue.Dequeue();
-                  }
-                  if (wc != null)
-                  {
                       List<Variable> vList = new List<Variable>();
                       Variable v = new Variable(new ObjectIdentifier(FENDALIO_OID + wc.oid), new Integer32(wc.latency));
                       vList.Add(v);

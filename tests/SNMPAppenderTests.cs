@@ -49,6 +49,14 @@ namespace Monitoring.ApplicationMonitor.Tests
           Until(() => File.ReadAllText("/proc/net/udp").Contains(":00A1 "));
       }
 
+      /// <summary>
+      /// Holds the agent still (SIGSTOP) or lets it go on (SIGCONT).
+      /// </summary>
+      public void Hold(bool hold)
+      {
+          Process.Start("kill", (hold ? "-STOP " : "-CONT ") + agent.Id).WaitForExit();
+      }
+
       public void Dispose()
       {
           if (agent != null)
@@ -136,6 +144,27 @@ namespace Monitoring.ApplicationMonitor.Tests
       public void Step3_UnmatchedOrShortLineIsNotSent()
       {
           Assert.Equal(new[] { Prefix + "7 integer 1" }, SetsAfter("Shop|r3|SaveOrder|200|12", "Shop|r3|GetUser|201|12", "Shop|r3|SaveOrder|201"));
+      }
+
+      [Fact]
+      public void Step4_StatusOrLatencyThatIsNoNumberIsNotSent()
+      {
+          Assert.Equal(new[] { Prefix + "7 integer 1" }, SetsAfter("Shop|r4|Ping|abc|12", "Shop|r4|SaveOrder|201|abc"));
+      }
+
+      [Fact]
+      public void Step5_BurstReachesAgentWhole()
+      {
+          fixture.Start();
+          int before = fixture.Sets().Length;
+          // The worker is still waiting on the agent for the first when the others are queued.
+          fixture.Hold(true);
+          for (int i = 0; i < 3; i++)
+          {
+              new MonitorEvent("Shop").Log("r5", "SaveOrder", 201);
+          }
+          fixture.Hold(false);
+          AgentFixture.Until(() => fixture.Sets().Length == before + 3);
       }
 
       [Fact]
