@@ -188,6 +188,8 @@ namespace Lextm.SharpSnmpLib.Messaging
                   Header(response, ref position);
                   for (int skip = 0; skip < 2; skip++)
                   {
+                      // Skips version and community; not "position += Header(...)", which adds to the
+                      // position read before Header moves it.
                       int length = Header(response, ref position);
                       position += length;
                   }
