@@ -102,6 +102,8 @@ namespace Monitoring.ApplicationMonitor
               // this instance's Agent and Community.
               if ((Worker == null) || (!Worker.IsAlive))
               {
+                  // A stop asked of an earlier worker does not hold for the new one.
+                  shouldStop = false;
                   Worker = new Thread(new ParameterizedThreadStart(WorkerThread));
                   Worker.IsBackground = true;
                   Worker.Start(new SNMPConfig(agent, community));
@@ -236,13 +238,19 @@ namespace Monitoring.ApplicationMonitor
 
       private static void WriteToEventLog(string applicationName, string logName, string message, EventLogEntryType logLevel)
       {
-          // Creating an event source normally needs administrative rights, and an exception here
-          // leaves this method.
-          if (!EventLog.SourceExists(applicationName))
+          // Creating an event source normally needs administrative rights; a failure to write is
+          // dropped, since it would end the whole process when thrown on the worker thread.
+          try
           {
-              EventLog.CreateEventSource(applicationName, logName);
+              if (!EventLog.SourceExists(applicationName))
+              {
+                  EventLog.CreateEventSource(applicationName, logName);
+              }
+              EventLog.WriteEntry(applicationName, message, logLevel);
           }
-          EventLog.WriteEntry(applicationName, message, logLevel);
+          catch (Exception)
+          {
+          }
       }
 
   }

@@ -174,6 +174,20 @@ namespace Monitoring.ApplicationMonitor.Tests
           int before = fixture.EventLogEntries(Terminating);
           LogManager.GetRepository().GetAppenders().OfType<SNMPAppender>().Single().RequestStop();
           AgentFixture.Until(() => fixture.EventLogEntries(Terminating) == before + 1);
+
+          // The start, with an event log that can't be written (its folder is a file), still ends
+          // well once it has stopped its worker.
+          ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../example/bin/Debug/net48/Example.exe"));
+          start.UseShellExecute = false;
+          start.RedirectStandardInput = true;
+          start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + fixture.SetsFile;
+          using (Process example = Process.Start(start))
+          {
+              example.StandardInput.WriteLine("r6 Ping 0 1");
+              example.StandardInput.Close();
+              example.WaitForExit();
+              Assert.Equal(0, example.ExitCode);
+          }
       }
   }
 }
